@@ -62,9 +62,12 @@ namespace InvoiceSigner.Pages
         public Task HandleAsync(UiMessage message)
         {
             // Newest message goes to index 0 so the list shows the latest entry at the top.
-            // Nothing here triggers a re-render, so the entry may only show on the next render.
-            _logs.Insert(0, message);
-            return Task.CompletedTask;
+            // The job calls this on its own thread, so the entry is added and shown on the renderer's.
+            return InvokeAsync(() =>
+            {
+                _logs.Insert(0, message);
+                StateHasChanged();
+            });
         }
 
         public void Dispose()

@@ -43,7 +43,7 @@ namespace InvoiceSigner.Services
                     try
                     {
                         var _content = await File.ReadAllTextAsync(_path);
-                        var _decrypt = Encryption.DecryptStringAES(_content, "");
+                        var _decrypt = Encryption.DecryptStringAES(_content, "YOUR_SETTINGS_ENCRYPTION_KEY");
 
                         _settings = JsonSerializer.Deserialize<Settings>(_decrypt);
                     }

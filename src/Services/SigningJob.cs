@@ -59,7 +59,7 @@ namespace InvoiceSigner.Services
 
                         while (_canonicals.Count > 0)
                         {
-                            var _toSign = _canonicals.Take(_settings.BatchSize);
+                            var _toSign = _canonicals.Take(_settings.BatchSize).ToList();
                             var _signatures = new List<InvoiceSignature>();
                             foreach (var _canonical in _toSign)
                             {

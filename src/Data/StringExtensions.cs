@@ -1,0 +1,7 @@
+namespace InvoiceSigner.Data
+{
+    public static class StringExtensions
+    {
+        public static bool IsEmpty(this string value) => string.IsNullOrWhiteSpace(value);
+    }
+}

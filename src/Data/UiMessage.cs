@@ -1,0 +1,8 @@
+namespace InvoiceSigner.Data
+{
+    public class UiMessage
+    {
+        public bool IsError { get; set; }
+        public string Message { get; set; }
+    }
+}
