@@ -17,7 +17,7 @@ foreach (var (_system, _documents) in new[] { ("erp", "invoices"), ("einvoice", 
     bool Authorized(HttpRequest request)
     {
         lock (_tokens)
-            return _tokens.Contains(request.Headers.Authorization.ToString().Replace("Bearer ", ""));
+            return _tokens.Contains(request.Headers.Authorization.ToString());
     }
 
     app.MapPost($"/api/{_system}/login", (Login login) =>
@@ -26,7 +26,7 @@ foreach (var (_system, _documents) in new[] { ("erp", "invoices"), ("einvoice", 
             return Results.Unauthorized();
         var _token = Guid.NewGuid().ToString("N");
         lock (_tokens)
-            _tokens.Add(_token);
+            _tokens.Add("Bearer " + _token);
         return Results.Text(_token);
     });
 

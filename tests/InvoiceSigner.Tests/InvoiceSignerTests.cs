@@ -72,7 +72,7 @@ namespace InvoiceSigner.Tests
 
             await _app.Services.GetRequiredService<SettingService>().SetSettings(new Settings
             {
-                BatchSize = 2,
+                BatchSize = 3,
                 CardSettings = new List<CardSetting>
                 {
                     NewCard(SystemType.Erp, "wrong", "1234"),
@@ -84,7 +84,7 @@ namespace InvoiceSigner.Tests
             });
             _log.WaitFor("Finished Invoice Signer", 2);
 
-            Assert.Equal(new[] { "Sending 2 records", "Sending 1 records", "Sending 2 records", "Sending 1 records" }, _log.Messages(m => m.StartsWith("Sending")));
+            Assert.Equal(new[] { "Sending 3 records", "Sending 1 records", "Sending 3 records", "Sending 1 records" }, _log.Messages(m => m.StartsWith("Sending")));
             Assert.Contains("Http Error with code Unauthorized", _log.Messages(m => true));
             Assert.Contains("Method C_Login returned CKR_PIN_INCORRECT", _log.Messages(m => true));
             Assert.Contains("Card settings not compeleted ", _log.Messages(m => true));
