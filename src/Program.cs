@@ -20,7 +20,7 @@ namespace InvoiceSigner
             builder.Services.AddServerSideBlazor();
             builder.Services.AddSingleton<SettingService>();
             builder.Services.AddSingleton<ExternalHttpClient>();
-            builder.Services.AddSingleton<CareService>();
+            builder.Services.AddSingleton<CardService>();
             // One aggregator for the job and every page: Quartz runs each job in a scope of its own.
             builder.Services.AddSingleton<IEventAggregator, EventAggregator.Blazor.EventAggregator>();
             builder.Services.AddQuartz();

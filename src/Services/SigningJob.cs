@@ -14,14 +14,14 @@ namespace InvoiceSigner.Services
     public class SigningJob : IJob
     {
         public const int MinInterval = 10;
-        private readonly CareService _cardService;
+        private readonly CardService _cardService;
         private readonly IEventAggregator _eventAggregator;
         private readonly ExternalHttpClient _externalHttpClient;
         private readonly ILogger<SigningJob> _logger;
         private readonly SettingService _settingService;
         private List<string> _errors = new List<string>();
 
-        public SigningJob(ILogger<SigningJob> logger, SettingService settingService, ExternalHttpClient externalHttpClient, CareService cardService, IEventAggregator eventAggregator)
+        public SigningJob(ILogger<SigningJob> logger, SettingService settingService, ExternalHttpClient externalHttpClient, CardService cardService, IEventAggregator eventAggregator)
         {
             _logger = logger;
             _settingService = settingService;

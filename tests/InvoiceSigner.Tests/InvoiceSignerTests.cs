@@ -54,7 +54,7 @@ namespace InvoiceSigner.Tests
         public void Card_SignsOnlyTheGivenCanonical_AndRefusesWrongPinOrCn()
         {
             using var _app = StartApp(NewContentRoot());
-            var _card = _app.Services.GetRequiredService<CareService>();
+            var _card = _app.Services.GetRequiredService<CardService>();
 
             var _signature = Convert.FromBase64String(_card.Sign("INV-9|100.00", _card.ConnectGetCertificate("InvoiceCard", "1234", "Invoice Signer")));
 

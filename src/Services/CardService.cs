@@ -13,20 +13,20 @@ using System.Text;
 namespace InvoiceSigner.Services
 {
     // The smart card, reached through the PKCS#11 module named by Pkcs11Library in appsettings.json.
-    public class CareService
+    public class CardService
     {
         private static readonly Pkcs11InteropFactories _factories = new Pkcs11InteropFactories();
         private readonly string _libraryPath;
         private IPkcs11Library _library;
 
-        static CareService()
+        static CardService()
         {
             // Pkcs11Interop asks for libdl, which Debian ships only as libdl.so.2.
             NativeLibrary.SetDllImportResolver(typeof(Pkcs11InteropFactories).Assembly, (name, assembly, path) =>
                 name == "libdl" ? NativeLibrary.Load("libdl.so.2") : IntPtr.Zero);
         }
 
-        public CareService(IConfiguration configuration)
+        public CardService(IConfiguration configuration)
         {
             _libraryPath = configuration["Pkcs11Library"];
         }
