@@ -22,7 +22,7 @@ namespace InvoiceSigner.Services
             var httpClientHandler = new HttpClientHandler()
             {
                 ClientCertificateOptions = ClientCertificateOption.Manual,
-                ServerCertificateCustomValidationCallback = (httpRequestMessage, cert, cetChain, policyErrors) =>
+                ServerCertificateCustomValidationCallback = (httpRequestMessage, cert, certChain, policyErrors) =>
                 {
                     return policyErrors == SslPolicyErrors.None;
                 },

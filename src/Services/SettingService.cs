@@ -29,9 +29,9 @@ namespace InvoiceSigner.Services
         public async Task<Settings> CloneSettings()
         {
             var _existingSettings = await GetSettings();
-            var _settings = JsonSerializer.Serialize(_existingSettings);
+            var _json = JsonSerializer.Serialize(_existingSettings);
 
-            return JsonSerializer.Deserialize<Settings>(_settings);
+            return JsonSerializer.Deserialize<Settings>(_json);
         }
 
         public async Task<Settings> GetSettings()

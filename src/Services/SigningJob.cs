@@ -46,7 +46,7 @@ namespace InvoiceSigner.Services
                             throw new Exception("Card settings not compeleted " + _card.CardName);
 
                         await LogInfo("Start " + _card.CertificateSubjectCN);
-                        var _certifcate = _cardService.ConnectGetCertificate(_card.CardName, _card.CardPassword, _card.CertificateSubjectCN);
+                        var _certificate = _cardService.ConnectGetCertificate(_card.CardName, _card.CardPassword, _card.CertificateSubjectCN);
                         IBackendClient _client = _card.SystemType == SystemType.Erp ? new ErpClient(_card.SystemUrl, _externalHttpClient) : new EinvoiceClient(_card.SystemUrl, _externalHttpClient);
 
                         var _canonicals = new List<InvoiceCanonical>();
@@ -72,7 +72,7 @@ namespace InvoiceSigner.Services
                                         await LogInfo(_canonical.Id.ToString());
                                         await LogInfo(_canonical.Canonical);
                                     }
-                                    var _signature = _cardService.Sign(_canonical.Canonical, _certifcate);
+                                    var _signature = _cardService.Sign(_canonical.Canonical, _certificate);
                                     _signatures.Add(new InvoiceSignature
                                     {
                                         Id = _canonical.Id.ToString(CultureInfo.InvariantCulture),
