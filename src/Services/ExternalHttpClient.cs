@@ -28,7 +28,7 @@ namespace InvoiceSigner.Services
                 },
             };
 
-            _client = new System.Net.Http.HttpClient(httpClientHandler);
+            _client = new HttpClient(httpClientHandler);
             _client.Timeout = TimeSpan.FromHours(2);
 
             _logger = logger;
@@ -76,7 +76,6 @@ namespace InvoiceSigner.Services
 
                 using (var response = await _client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead).ConfigureAwait(false))
                 {
-                    var _statusCode = ((int)response.StatusCode).ToString();
                     try
                     {
                         if (response.StatusCode == HttpStatusCode.BadRequest || response.StatusCode == HttpStatusCode.Conflict || response.StatusCode == HttpStatusCode.Unauthorized)
@@ -84,7 +83,7 @@ namespace InvoiceSigner.Services
 
                         response.EnsureSuccessStatusCode();
                         if (typeof(TResult) == typeof(None))
-                            return (TResult)Convert.ChangeType(None.Value, typeof(TResult));
+                            return (TResult)(object)None.Value;
 
                         if (typeof(TResult) == typeof(string))
                         {
@@ -146,8 +145,7 @@ namespace InvoiceSigner.Services
             using (var responseStream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
             using (var streamReader = new StreamReader(responseStream))
             {
-                var result = await streamReader.ReadToEndAsync();
-                return result;
+                return await streamReader.ReadToEndAsync();
             }
         }
 

@@ -94,7 +94,7 @@ namespace InvoiceSigner.Services
                             }
                             catch (Exception ex)
                             {
-                                await LogError($"Cant send invoice with Ids=" + string.Join(",", _signatures.Select(c => c.Id)) + " error=" + ex.Message);
+                                await LogError("Cant send invoice with Ids=" + string.Join(",", _signatures.Select(c => c.Id)) + " error=" + ex.Message);
                             }
                         }
 
